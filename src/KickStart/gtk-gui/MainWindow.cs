@@ -47,7 +47,7 @@ public class MainWindow: Gtk.Window
 		
 		this_Window = this;
 				
-		FromDir = Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location.Replace ("[Unknown]", ""));
+		FromDir = System.IO.Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location.Replace ("[Unknown]", ""));
 		ToDir   = FromDir.Replace ("/updates", "").Replace ("\\updates", "");
 		BackupDir = ToDir + "/backups";
 		
@@ -130,7 +130,7 @@ public class MainWindow: Gtk.Window
 			Application.RunIteration ();
 		}
 		SetText ("<b>Getting file information ...</b>", 0, 1);
-		DirectoryInfo workdir = new DirectoryInfo (Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location.Replace ("[Unknown]", "")));
+		DirectoryInfo workdir = new DirectoryInfo (System.IO.Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location.Replace ("[Unknown]", "")));
 		SetText ("<b>Processing file ...</b>", 0, workdir.GetFiles ("*.*", SearchOption.AllDirectories).Length + 1);
 		int ccount = 0;
 		if (Directory.Exists (BackupDir))
@@ -141,8 +141,8 @@ public class MainWindow: Gtk.Window
 			SetText ("<b>Processing file ...</b> "+file.Name, ccount + 1, workdir.GetFiles ("*.*", SearchOption.AllDirectories).Length);
 			if (!file.Name.StartsWith (".")) {
 				if (File.Exists(file.FullName.Replace (FromDir, ToDir))) {
-					if (!Directory.Exists (Path.GetDirectoryName (file.FullName.Replace (FromDir, BackupDir))))
-						Directory.CreateDirectory (Path.GetDirectoryName (file.FullName.Replace (FromDir, BackupDir)));
+					if (!Directory.Exists (System.IO.Path.GetDirectoryName (file.FullName.Replace (FromDir, BackupDir))))
+						Directory.CreateDirectory (System.IO.Path.GetDirectoryName (file.FullName.Replace (FromDir, BackupDir)));
 					File.Copy (file.FullName.Replace (FromDir, ToDir), file.FullName.Replace (FromDir, BackupDir));
 				}
 				File.Delete (file.FullName.Replace (FromDir, ToDir));
