@@ -53,10 +53,13 @@ public class KickStartTests
 	public void InstallsTheUpdateAndStartsTheTarget ()
 	{
 		File.WriteAllText (app + "/updates/b.exe", "tool");
+		Directory.CreateDirectory (app + "/updates/sub");
+		File.WriteAllText (app + "/updates/sub/c.txt", "in a new folder");
 		Process kick = KickStart ("-EC=Marconi -AUTOOK");
 		Assert.IsTrue (kick.WaitForExit (30000));
 		Assert.AreEqual ("new", File.ReadAllText (app + "/a.txt"));
 		Assert.AreEqual ("old", File.ReadAllText (app + "/backups/a.txt"));
+		Assert.AreEqual ("in a new folder", File.ReadAllText (app + "/sub/c.txt"));
 		Assert.IsFalse (File.Exists (app + "/updates/.downloaded"));
 		Assert.IsTrue (File.Exists (app + "/updates/.installed"));
 		Assert.IsTrue (Until (() => new UnixFileInfo (app + "/b.exe").CanAccess (AccessModes.X_OK)));

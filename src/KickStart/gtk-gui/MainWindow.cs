@@ -145,6 +145,8 @@ public class MainWindow: Gtk.Window
 						Directory.CreateDirectory (System.IO.Path.GetDirectoryName (file.FullName.Replace (FromDir, BackupDir)));
 					File.Copy (file.FullName.Replace (FromDir, ToDir), file.FullName.Replace (FromDir, BackupDir));
 				}
+				if (!Directory.Exists (System.IO.Path.GetDirectoryName (file.FullName.Replace (FromDir, ToDir))))
+					Directory.CreateDirectory (System.IO.Path.GetDirectoryName (file.FullName.Replace (FromDir, ToDir)));
 				File.Delete (file.FullName.Replace (FromDir, ToDir));
 				File.Copy (file.FullName, file.FullName.Replace (FromDir, ToDir));
 				if (file.FullName.ToLower().EndsWith (".exe") && Environment.OSVersion.Platform == PlatformID.Unix) {
