@@ -80,6 +80,20 @@ public class KickStartTests
 	}
 
 	[Test]
+	public void ClosingWhileWaitingCancels ()
+	{
+		Start ("Marconi.exe", "");
+		Process kick = KickStart ("-EC=Marconi -AUTOOK");
+		Thread.Sleep (3000);
+		Close ();
+		Assert.IsTrue (kick.WaitForExit (10000));
+		Thread.Sleep (2000);
+		Assert.IsFalse (Output.Contains ("Marconi started"));
+		Assert.AreEqual ("old", File.ReadAllText (app + "/a.txt"));
+		Assert.IsTrue (File.Exists (app + "/updates/.downloaded"));
+	}
+
+	[Test]
 	public void ClosingTheFinishedWindowStartsTheTarget ()
 	{
 		Process kick = KickStart ("-EC=Marconi");

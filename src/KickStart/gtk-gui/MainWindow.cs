@@ -210,6 +210,7 @@ public class MainWindow: Gtk.Window
 		if (Waiting) {
 			UpdateTimer.Dispose ();
 			AllDone = true;
+			Application.Quit ();
 		}
 		
 		if (AllDone == false) {
