@@ -9,7 +9,6 @@ using System.Reflection;
 
 public class MainWindow: Gtk.Window
 {	
-	private MainWindow this_Window;
 	private string[] BlockNames;
 	
 	private Gtk.VBox vbox2;
@@ -45,8 +44,6 @@ public class MainWindow: Gtk.Window
 		BlockNames = eCheck.Split('?');
 		Skip = skip;
 		
-		this_Window = this;
-				
 		FromDir = System.IO.Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location.Replace ("[Unknown]", ""));
 		ToDir   = FromDir.Replace ("/updates", "").Replace ("\\updates", "");
 		BackupDir = ToDir + "/backups";
