@@ -93,7 +93,7 @@ public class MainWindow: Gtk.Window
 			MonoProcess em = new MonoProcess (progname);
 			foreach (MProcess p in em.Processes)
 			{
-				ls.AppendValues (progname, (p.Id).ToString());
+				ls.AppendValues (progname, p.Id.ToString ());
 				count++;
 			}
 		}
@@ -101,7 +101,7 @@ public class MainWindow: Gtk.Window
 		foreach (MProcess p in marp.Processes)
 		{
 			if (p.Id != self.Id) {
-				ls.AppendValues ("KickStart", (p.Id).ToString());
+				ls.AppendValues ("KickStart", p.Id.ToString ());
 				count++;
 			}
 		}
@@ -185,7 +185,7 @@ public class MainWindow: Gtk.Window
 				this.prgStatus.Fraction = 1;
 			}
 			
-			double dist = (double)pos / (double)maxpos;
+			double dist = (double)pos / maxpos;
 			if (dist > 1) {
 				dist = 1;
 			}
@@ -193,7 +193,7 @@ public class MainWindow: Gtk.Window
 				dist = 0;
 			}
 			this.prgStatus.Fraction = dist;
-			this.prgStatus.Text = (pos).ToString()+" of "+(maxpos).ToString();
+			this.prgStatus.Text = pos.ToString ()+" of "+maxpos.ToString ();
 			Present();
 		});
 		while (Application.EventsPending ()) {
