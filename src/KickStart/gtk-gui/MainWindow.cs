@@ -90,15 +90,15 @@ public class MainWindow: Gtk.Window
 		int count = 0;
 		
 		foreach (string progname in BlockNames) {
-			MonoProcess em = new MonoProcess (progname);
-			foreach (MProcess p in em.Processes)
+			MonoProcess running = new MonoProcess (progname);
+			foreach (MProcess p in running.Processes)
 			{
 				ls.AppendValues (progname, p.Id.ToString ());
 				count++;
 			}
 		}
-		MonoProcess marp = new MonoProcess (MonoExecutables.KickStartProcessName);
-		foreach (MProcess p in marp.Processes)
+		MonoProcess kickStarts = new MonoProcess (MonoExecutables.KickStartProcessName);
+		foreach (MProcess p in kickStarts.Processes)
 		{
 			if (p.Id != self.Id) {
 				ls.AppendValues ("KickStart", p.Id.ToString ());
@@ -185,14 +185,14 @@ public class MainWindow: Gtk.Window
 				this.prgStatus.Fraction = 1;
 			}
 			
-			double dist = (double)pos / maxpos;
-			if (dist > 1) {
-				dist = 1;
+			double fraction = (double)pos / maxpos;
+			if (fraction > 1) {
+				fraction = 1;
 			}
-			if (dist < 0) {
-				dist = 0;
+			if (fraction < 0) {
+				fraction = 0;
 			}
-			this.prgStatus.Fraction = dist;
+			this.prgStatus.Fraction = fraction;
 			this.prgStatus.Text = pos.ToString ()+" of "+maxpos.ToString ();
 			Present();
 		});

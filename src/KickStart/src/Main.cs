@@ -21,9 +21,9 @@ namespace KickStart
 			} catch (System.Exception ex) {
 				Log.Error (ex.Message);
 			}
-			MonoProcess em = new MonoProcess (MonoExecutables.KickStartProcessName);
+			MonoProcess kickStarts = new MonoProcess (MonoExecutables.KickStartProcessName);
 			Process self = Process.GetCurrentProcess();
-			foreach (MProcess p in em.Processes)
+			foreach (MProcess p in kickStarts.Processes)
 			{
 				if (p.Id != self.Id) {
 					Log.Error ("Found another instance for KickStart (Process ID : "+p.Id+")");
